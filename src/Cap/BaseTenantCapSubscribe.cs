@@ -5,10 +5,7 @@ using ELROLIN.Common.Base.Models.Entitys.OperateLog;
 using ELROLIN.Common.Base.Models.Dtos.Cap;
 using ELROLIN.Core.Dependency;
 using ELROLIN.Core.Domain;
-using ELROLIN.Core.Domain.Constants;
 using ELROLIN.Core.Exceptions;
-using ELROLIN.Core.Log;
-using ELROLIN.Core.MultiTenancy;
 using ELROLIN.EntityFrameworkCore.Repositories;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -220,7 +217,7 @@ namespace ELROLIN.Common.Base.Cap
                 configuration ??= scope.Resolve<IConfiguration>();
                 var repo = scope.Resolve<IOpRepository<CapSubscribeLog, long>>();
                 repo.Insert(BuildCapSubscribeLog(msgDto, orgId, subscriber, elapsedMs,
-                    isSuccess ? EnumExecuteStatus.Success : EnumExecuteStatus.Error, errorMessage, configuration));
+                    isSuccess ? EnumExecuteStatus.Executed : EnumExecuteStatus.Error, errorMessage, configuration));
             }
             catch (Exception ex)
             {

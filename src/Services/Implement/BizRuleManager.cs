@@ -89,7 +89,7 @@ namespace ELROLIN.Common.Base.Services.Implement
             // A season resolved from the SKU takes precedence; only when it cannot be resolved are
             // the anchors chosen relative to the given today date.
             var (startDate, examDate, secondStartDate, secondExamDate) = skuSeason.HasValue
-                ? PurRetSeasonAnchorResolver.ResolveAnchors(skuSeason.Value.isSpring, skuSeason.Value.year, config)
+                ? PurRetSeasonAnchorResolver.ResolveAnchors(skuSeason.Value.IsSpring, skuSeason.Value.SeasonYear, config)
                 : PurRetSeasonAnchorResolver.ResolveAnchors(assignTodayDate, config);
 
             Func<DateOnly, DateOnly> calIntervalDays = (date) =>

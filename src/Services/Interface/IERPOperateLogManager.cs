@@ -1,5 +1,4 @@
 using ELROLIN.Common.Base.Models;
-using ELROLIN.Common.Base.Models.Dtos.OperateLog;
 using ELROLIN.Common.Base.Models.Entitys.OperateLog;
 using ELROLIN.Core.Dependency;
 

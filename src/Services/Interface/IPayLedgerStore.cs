@@ -2,19 +2,9 @@ using ELROLIN.Core.Dependency;
 using ELROLIN.EntityFrameworkCore;
 using System;
 using ELROLIN.Common.Base.Models.Entitys.Pay;
-using ELROLIN.Common.Base.Models.Extensions;
 using ELROLIN.Common.Base.Models;
 using ELROLIN.EntityFrameworkCore.Repositories;
 using ELROLIN.Core.Domain;
-using ELROLIN.Common.Base.Models.Dtos.Pay.Input;
-using ELROLIN.Common.Base.Models.Dtos.Pay.Output;
-using ELROLIN.Common.Base.Models.Dtos.Pay.Inner;
-using ELROLIN.Common.Base.Models.Entitys.Base;
-using ELROLIN.Common.Base.Models.Const;
-using ELROLIN.EntityFrameworkCore.EFExtension.Extensions;
-using ELROLIN.EntityFrameworkCore.EFExtension;
-using ELROLIN.Common.Base.Models.Consts;
-using ELROLIN.Common.Base.Models.Dtos.Account;
 using System.Web;
 namespace ELROLIN.Common.Base.Services.Interface
 {

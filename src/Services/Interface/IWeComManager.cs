@@ -1,4 +1,3 @@
-using ELROLIN.Common.Base.Models.Dtos.CrmServers.Input;
 using ELROLIN.Common.Base.Models.Dtos.WeCom;
 using ELROLIN.Core.Dependency;
 using System.Collections.Generic;

@@ -3,11 +3,7 @@ using ELROLIN.Common.Base.Models.Dtos.WhseStock;
 using ELROLIN.Common.Base.Models.Entitys.WhseStock;
 using ELROLIN.Core.Domain;
 using ELROLIN.Core.Dependency;
-using ELROLIN.EntityFrameworkCore.EFExtension.Extensions;
-using ELROLIN.EntityFrameworkCore.EFExtension;
 using ELROLIN.EntityFrameworkCore.Repositories;
-using ELROLIN.Common.Base.Models.Entitys.Base;
-using ELROLIN.EntityFrameworkCore.EFExtension.Entity;
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-using ELROLIN.Common.Base.Models.Entitys.AssistantBusi;
 using ELROLIN.Core.Utilitys;
 using System.Collections.Generic;
 

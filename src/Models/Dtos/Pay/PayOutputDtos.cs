@@ -1,4 +1,3 @@
-using ELROLIN.Common.Base.Models.Entitys.AssistantBusi;
 using ELROLIN.Core.Utilitys;
 using Microsoft.Data.SqlClient;
 using System.Collections.Generic;

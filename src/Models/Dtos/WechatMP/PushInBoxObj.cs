@@ -1,7 +1,3 @@
-using ELROLIN.Common.Base.Models.DbModels.BusinessModels;
-using ELROLIN.Common.Base.Models.Events.Biz.DataCollectionAggregation;
-using ELROLIN.Core.ApiModels;
-using ELROLIN.Core.CSRedisHelper.RedisImplement;
 using Pomelo.EntityFrameworkCore.MySql;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations.Schema;

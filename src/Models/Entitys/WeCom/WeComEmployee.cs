@@ -114,7 +114,7 @@ namespace ELROLIN.Common.Base.Models.Entitys.WeCom
         /// <summary>
         /// 许可证状态
         /// </summary>
-        public EnumWeComEmployeeLicenseStatus license_status { get; set; } = EnumWeComEmployeeLicenseStatus.未授权;
+        public EnumWeComEmployeeLicenseStatus license_status { get; set; } = EnumWeComEmployeeLicenseStatus.未激活;
 
         /// <summary>
         /// 授权证件有效期

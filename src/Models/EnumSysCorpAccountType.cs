@@ -1,0 +1,7 @@
+namespace ELROLIN.Common.Base.Models
+{
+    public enum EnumSysCorpAccountType
+    {
+        WeComApp = 1,
+    }
+}

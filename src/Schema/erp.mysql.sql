@@ -1,0 +1,72 @@
+-- ERP database of a tenant (MySQL): the tables and columns the library reads and writes.
+CREATE TABLE IF NOT EXISTS erp_sys_config_param (
+  id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  config_key VARCHAR(100) NOT NULL,
+  config_value TEXT NULL
+);
+CREATE TABLE IF NOT EXISTS erp_operate_log (
+  id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  action_url VARCHAR(500) NULL,
+  source_biz_name VARCHAR(200) NULL,
+  source_biz_no VARCHAR(100) NULL,
+  source_biz_id BIGINT NULL,
+  source_biz_type INT NULL,
+  source_ip VARCHAR(64) NULL,
+  store_id BIGINT NOT NULL,
+  emp_id BIGINT NOT NULL,
+  emp_name VARCHAR(100) NULL,
+  module_type INT NOT NULL,
+  is_complete TINYINT(1) NOT NULL DEFAULT 0,
+  complete_time DATETIME(6) NULL,
+  request_content LONGTEXT NULL,
+  response_content LONGTEXT NULL,
+  create_time DATETIME(6) NOT NULL,
+  update_time DATETIME(6) NULL
+);
+CREATE TABLE IF NOT EXISTS scrm_wecom_employee (
+  id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  wecom_id VARCHAR(100) NOT NULL,
+  wecom_name VARCHAR(100) NOT NULL,
+  open_userid VARCHAR(100) NULL,
+  wecom_status INT NOT NULL,
+  wecom_enable TINYINT(1) NOT NULL,
+  wecom_mobile VARCHAR(50) NULL,
+  wecom_email VARCHAR(100) NULL,
+  wecom_position VARCHAR(100) NULL,
+  main_department BIGINT NULL,
+  avatar VARCHAR(500) NULL,
+  thumb_avatar VARCHAR(500) NULL,
+  gender INT NULL,
+  telephone VARCHAR(50) NULL,
+  alias VARCHAR(100) NULL,
+  address VARCHAR(500) NULL,
+  qr_code VARCHAR(500) NULL,
+  external_position VARCHAR(100) NULL,
+  direct_leader VARCHAR(500) NULL,
+  is_config_customer_contact TINYINT(1) NOT NULL,
+  license_type INT NOT NULL,
+  license_status INT NOT NULL,
+  license_expire_time DATETIME(6) NULL,
+  create_time DATETIME(6) NULL,
+  create_user_id BIGINT NULL,
+  create_user_name VARCHAR(100) NULL,
+  update_user_id BIGINT NULL,
+  update_user_name VARCHAR(100) NULL,
+  update_time DATETIME(6) NULL
+);
+CREATE TABLE IF NOT EXISTS scrm_sys_corp_account (
+  id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  company_name VARCHAR(200) NOT NULL,
+  wecom_corp_id VARCHAR(100) NOT NULL,
+  wecom_agent_id VARCHAR(100) NOT NULL,
+  wecom_agent_secret VARCHAR(200) NOT NULL,
+  wecom_agent_name VARCHAR(100) NOT NULL,
+  type INT NOT NULL,
+  create_user_name VARCHAR(100) NOT NULL,
+  create_time DATETIME(6) NOT NULL,
+  is_delete TINYINT(1) NOT NULL,
+  create_user_id BIGINT NOT NULL,
+  update_user_id BIGINT NULL,
+  update_user_name VARCHAR(100) NULL,
+  update_time DATETIME(6) NULL
+);

@@ -1,0 +1,69 @@
+-- OP database (MySQL): the tables and columns the library reads and writes.
+CREATE TABLE IF NOT EXISTS u_org (
+  id CHAR(36) NOT NULL PRIMARY KEY,
+  org_name VARCHAR(200) NOT NULL DEFAULT '',
+  org_domain VARCHAR(200) NULL
+);
+CREATE TABLE IF NOT EXISTS u_org_store (
+  id BIGINT NOT NULL PRIMARY KEY,
+  org_id CHAR(36) NOT NULL,
+  type INT NULL
+);
+CREATE TABLE IF NOT EXISTS u_org_config (
+  id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  org_id CHAR(36) NOT NULL,
+  config_code VARCHAR(100) NOT NULL,
+  config_value TEXT NULL
+);
+CREATE TABLE IF NOT EXISTS u_org_store_pay_terminal (
+  id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  org_id CHAR(36) NOT NULL,
+  merchant_code VARCHAR(100) NOT NULL,
+  terminal_code VARCHAR(100) NOT NULL DEFAULT '',
+  channel INT NOT NULL,
+  type INT NULL,
+  is_enabled TINYINT(1) NOT NULL DEFAULT 1
+);
+CREATE TABLE IF NOT EXISTS u_org_employee (
+  id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  org_id CHAR(36) NOT NULL,
+  login_name VARCHAR(100) NOT NULL,
+  pass_word VARCHAR(200) NOT NULL,
+  is_backend TINYINT(1) NOT NULL DEFAULT 0,
+  status INT NOT NULL DEFAULT 1
+);
+CREATE TABLE IF NOT EXISTS sys_job (
+  id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  name VARCHAR(200) NOT NULL,
+  class_full_name VARCHAR(300) NOT NULL,
+  is_enabled TINYINT(1) NOT NULL DEFAULT 1
+);
+CREATE TABLE IF NOT EXISTS u_org_job_rel (
+  id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  org_id CHAR(36) NOT NULL,
+  job_id BIGINT NOT NULL
+);
+CREATE TABLE IF NOT EXISTS u_org_job_log (
+  id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  org_id CHAR(36) NOT NULL,
+  job_id BIGINT NOT NULL,
+  job_name VARCHAR(200) NOT NULL,
+  class_full_name VARCHAR(300) NOT NULL,
+  content LONGTEXT NOT NULL,
+  created_date DATETIME(6) NOT NULL,
+  execute_status INT NULL,
+  elapsed_ms BIGINT NULL
+);
+CREATE TABLE IF NOT EXISTS u_cap_subscribe_log (
+  id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  org_id CHAR(36) NOT NULL,
+  subscriber VARCHAR(300) NOT NULL,
+  cap_msg_id VARCHAR(60) NOT NULL,
+  topic VARCHAR(300) NOT NULL,
+  group_name VARCHAR(300) NOT NULL,
+  cap_schema VARCHAR(100) NOT NULL,
+  content LONGTEXT NOT NULL,
+  elapsed_ms BIGINT NOT NULL,
+  execute_status INT NOT NULL,
+  created_date DATETIME(6) NOT NULL
+);
