@@ -81,7 +81,9 @@ namespace ELROLIN.Common.Base.Helpers
                     {
                         productIdList.Add(item.product_id);
                     }
-                    if (item.id > 0L)
+                    // An item with a product_id is matched by product only, so its row is not read
+                    // (and counted) a second time by id.
+                    else if (item.id > 0L)
                     {
                         stockIdList.Add(item.id);
                     }
@@ -93,8 +95,7 @@ namespace ELROLIN.Common.Base.Helpers
 
             // 查询变动后的库存
             var whseStockDtoList = new List<WhseStockDto>();
-            // Items with a product_id are matched by product; the rest by stock row id. Rows found
-            // by both queries are added twice and counted twice in the total below.
+            // Items with a product_id are matched by product; the rest by stock row id.
             if (productIdList.Any())
             {
                 var sql = $"\r\nSELECT id,whse_id,area_id,shelf_id,specset,product_id,count FROM {AppConst.StoreWhseSKUStockTb(store_id)} \r\nWHERE product_id IN ({string.Join(",", productIdList.Distinct())})";
@@ -110,12 +111,13 @@ namespace ELROLIN.Common.Base.Helpers
             // the rows read back, e.g. 100 + (-5) must equal 95.
             var is_changed = change_before_total + change_total == (long)whseStockDtoList.Sum(t => t.count);
 
-            var changeContentItemList = new List<WhseStockChangeContentItemDto>();
             var insertWhseStockChangeLogList = new List<WhseStockChangeLog>();
             // is_changed is computed once for the whole batch, so every document's log carries the
             // same flag.
             change_tuple_item_list.ForEach(tuple =>
             {
+                // Each document's log holds only its own items.
+                var changeContentItemList = new List<WhseStockChangeContentItemDto>();
                 tuple.Item2.ForEach(changeItem =>
                 {
                     // Product matches need the same location and specset, with null specset
@@ -149,8 +151,6 @@ namespace ELROLIN.Common.Base.Helpers
                     });
                 });
 
-                // changeContentItemList is never cleared between documents, so each log's content
-                // holds the items of all earlier documents in the batch as well as its own.
                 insertWhseStockChangeLogList.Add(new WhseStockChangeLog
                 {
                     create_time = logCreateTime ?? DateTime.Now,

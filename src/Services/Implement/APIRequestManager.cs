@@ -289,9 +289,9 @@ namespace ELROLIN.Common.Base.Services.Implement
         public async Task<string> GetBackendAccessTokenAsync(Guid orgId, int limitUseQty = 0, bool isForceRefresh = false, CancellationToken cancellationToken = default)
         {
             var cacheKey = BuildBackendTokenCacheKey(orgId);
-            // Fast path without taking the lock. A forced refresh skips the cache here, so it
-            // always ends in a new login.
-            if (!isForceRefresh)
+            // Fast path without taking the lock. A forced refresh or a limited-use token skips the
+            // cache here, so it always ends in a new login.
+            if (!isForceRefresh && limitUseQty <= 0)
             {
                 // 优先使用Redis缓存中的AccessToken
                 var cachedAccessToken = await GetCachedBackendAccessTokenAsync(cacheKey);

@@ -193,13 +193,11 @@ namespace ELROLIN.Common.Base.Services.Implement
             }
 
             // 确保时间不早于当前日期（带出当天可退）
-            var today = DateOnly.FromDateTime(DateTime.Today);
-            // This floor uses the system date rather than assignTodayDate, so passing a future
-            // todayDate does not raise it; returning today means the stock can be sent back the
-            // same day.
-            if (originalTimeRet < today)
+            // The floor is the given today date, so the result for a todayDate does not change
+            // with the day it is run; returning it means the stock can be sent back the same day.
+            if (originalTimeRet < assignTodayDate)
             {
-                originalTimeRet = today;
+                originalTimeRet = assignTodayDate;
             }
 
             return originalTimeRet;

@@ -61,7 +61,9 @@ namespace ELROLIN.Common.Base.Services.Implement
                     { 
                         productIdList.Add(item.product_id);
                     }
-                    if (item.id > 0) 
+                    // An item with a product_id is matched by product only, so its row is not read
+                    // (and counted) a second time by id.
+                    else if (item.id > 0) 
                     { 
                         stockIdList.Add(item.id); 
                     }
@@ -95,10 +97,11 @@ WHERE id IN ({string.Join(",", stockIdList.Distinct())})";//商品存储数据�
                 (long)whseStockDtoList.Sum(t => t.count);
 
             //仓库出入库数量写入日志
-            List<WhseStockChangeContentItemDto> changeContentItemList = new List<WhseStockChangeContentItemDto>();
             List<WhseStockChangeLog> insertWhseStockChangeLogList = new List<WhseStockChangeLog>();
             change_tuple_item_list.ForEach(tuple =>
             {
+                // Each document's log holds only its own items.
+                List<WhseStockChangeContentItemDto> changeContentItemList = new List<WhseStockChangeContentItemDto>();
                 tuple.Item2.ForEach(changeItem => 
                 {
                     WhseStockDto whseStock = null;
@@ -131,9 +134,6 @@ WHERE id IN ({string.Join(",", stockIdList.Distinct())})";//商品存储数据�
                         change_num = (int)changeItem.change_num
                     });
                 });
-                // changeContentItemList is created once, outside the tuple loop, and never
-                // cleared. Each tuple's log therefore serializes the items of every earlier tuple
-                // as well as its own.
                 insertWhseStockChangeLogList.Add(new WhseStockChangeLog()
                 {
                     create_time = logCreateTime ?? DateTime.Now,
