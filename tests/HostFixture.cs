@@ -13,6 +13,7 @@ using ELROLIN.StandIns;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Data.Sqlite;
 using MySqlConnector;
 using NLog.Extensions.Logging;
 using Xunit;
@@ -34,14 +35,18 @@ namespace ELROLIN.Common.Base.Tests
         public static readonly Guid T2 = Guid.Parse("22222222-2222-2222-2222-222222222222");
 
         public IConfiguration Configuration { get; private set; }
+        public string MainDb { get; private set; }
         public BackendGatewayStandIn Gateway { get; private set; }
         public WeComApiStandIn WeCom { get; private set; }
 
         public async Task InitializeAsync()
         {
             Configuration = new ConfigurationBuilder().SetBasePath(AppContext.BaseDirectory).AddJsonFile("appsettings.json").Build();
-            var mainDb = Configuration.GetConnectionString("DataBase");
-            File.Delete(Path.Combine(AppContext.BaseDirectory, "main.tests.db"));
+            // The main database is a fresh SQLite file beside the tests, behind the SQL Server stand-in.
+            var mainDbFile = Path.Combine(AppContext.BaseDirectory, new SqliteConnectionStringBuilder(Configuration.GetConnectionString("DataBase")).DataSource);
+            File.Delete(mainDbFile);
+            MainDb = "Data Source=" + mainDbFile;
+            var mainDb = MainDb;
             using (var connection = new SqlServerStandInConnection(mainDb))
             {
                 connection.ExecuteScript(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Schema", "main.sqlserver.sql")));
@@ -118,6 +123,12 @@ namespace ELROLIN.Common.Base.Tests
         public List<T> ErpQuery<T>(string sql, object param = null)
         {
             using var connection = new MySqlConnection(Configuration.GetConnectionString("ERP_MySql"));
+            return connection.Query<T>(sql, param).AsList();
+        }
+
+        public List<T> Main<T>(string sql, object param = null)
+        {
+            using var connection = new SqlServerStandInConnection(MainDb);
             return connection.Query<T>(sql, param).AsList();
         }
 
