@@ -173,20 +173,21 @@ namespace ELROLIN.CSRedisCore
 {
     using CSRedis;
     using Microsoft.Extensions.Configuration;
-    using System.Collections.Concurrent;
 
-    /// <summary>One Redis client per tenant, from connection string Redis_{tenantId}, else Redis.</summary>
+    /// <summary>
+    /// A Redis client for a tenant, from connection string Redis_{tenantId}, else Redis. Each call
+    /// gives a new client, since the tenant container that asks for it disposes it.
+    /// </summary>
     public class CSRedisClientFactory
     {
         private readonly IConfiguration _configuration;
-        private readonly ConcurrentDictionary<Guid, CSRedisClient> _clients = new();
 
         public CSRedisClientFactory(IConfiguration configuration)
         {
             _configuration = configuration;
         }
 
-        public CSRedisClient GetClient(Guid tenantId) => _clients.GetOrAdd(tenantId, id =>
-            new CSRedisClient(_configuration.GetConnectionString($"Redis_{id}") ?? _configuration.GetConnectionString("Redis")));
+        public CSRedisClient GetClient(Guid tenantId) =>
+            new CSRedisClient(_configuration.GetConnectionString($"Redis_{tenantId}") ?? _configuration.GetConnectionString("Redis"));
     }
 }
