@@ -86,6 +86,7 @@ namespace ELROLIN.Common.Base.Tests
         public void AlgorithmHelper_hash_and_numbers()
         {
             Assert.Equal("e10adc3949ba59abbe56e057f20f883e", AlgorithmHelper.ComputeMD5Hash("123456"));
+            Assert.Matches(@"^\d{18}$", AlgorithmHelper.CreateNo());
             Assert.Matches(@"^PO\d{18}$", AlgorithmHelper.CreateNo("PO"));
             Assert.Matches(@"^\d{20}$", AlgorithmHelper.CreateNo(20));
             Assert.Equal("", AlgorithmHelper.CreateNo(14));
