@@ -43,7 +43,7 @@ namespace ELROLIN.Common.Base.Tests
                 Assert.Equal(7, context.GetCurrentUser().UserId);
                 Assert.Equal(1, scope.Resolve<IOtherRepository>().ExecuteSqlScalar<int>("SELECT 1"));
                 Assert.Equal(HostFixture.T1, scope.Resolve<IOpRepository>().ExecuteSqlScalar<Guid>("SELECT org_id FROM u_org_store WHERE id=@storeId", new { storeId }));
-                Assert.Equal("PONG", scope.Resolve<CSRedisClient>().Ping() ? "PONG" : "");
+                Assert.True(scope.Resolve<CSRedisClient>().Ping());
             }, user: new CurrentUserInfo { UserId = 7 });
             Assert.Throws<ObjectDisposedException>(() => captured.Resolve<ICurrentUserContext>());
 
