@@ -24,16 +24,25 @@ namespace ELROLIN.Core
     /// <summary>Type look-ups over the ELROLIN.* assemblies of the running program.</summary>
     public static class AssemblyHelper
     {
+        private static readonly HashSet<string> LoadedPrefixes = new();
+
         public static List<Assembly> GetAssemblies(string prefix)
         {
-            // Assemblies beside the program are loaded first, so types of a referenced assembly
-            // that nothing has touched yet are found too.
-            foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, prefix + "*.dll"))
+            // Assemblies beside the program are loaded once per prefix, so types of a referenced
+            // assembly that nothing has touched yet are found too; each tenant container calls
+            // this again, and only the loaded assemblies are read then.
+            lock (LoadedPrefixes)
             {
-                var name = AssemblyName.GetAssemblyName(file);
-                if (!AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == name.Name))
+                if (LoadedPrefixes.Add(prefix))
                 {
-                    try { Assembly.Load(name); } catch (Exception) { }
+                    foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, prefix + "*.dll"))
+                    {
+                        var name = AssemblyName.GetAssemblyName(file);
+                        if (!AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == name.Name))
+                        {
+                            try { Assembly.Load(name); } catch (Exception) { }
+                        }
+                    }
                 }
             }
             return AppDomain.CurrentDomain.GetAssemblies()
