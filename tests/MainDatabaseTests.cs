@@ -192,9 +192,13 @@ namespace ELROLIN.Common.Base.Tests
             repository.ExecuteSqlRaw("INSERT INTO tb_whse_stockallot_details (stockallot_id, out_store_id, out_whse_id, area_id, shelf_id, sku_id, count, stock_status, invalid, status) VALUES (1, @Store, 1, 1, 1, @sku, 4, 0, 0, 0)", new { Store, sku });
             repository.ExecuteSqlRaw("INSERT INTO tb_whse_biz_out_in_details (biz_out_in_id, out_store_id, out_whse_id, area_id, shelf_id, sku_id, count, invalid, status) VALUES (2, @Store, 1, 1, 1, @sku, 3, 0, 0)", new { Store, sku });
             repository.ExecuteSqlRaw("INSERT INTO tb_pur_ret_order_details (ret_order_id, store_id, whse_id, area_id, shelf_id, sku_id, count, status) VALUES (3, @Store, 1, 1, 1, @sku, 2, 0)", new { Store, sku });
+            // Store orders count at the store's default location; one is dated after 2024-8-1 only as a date, not as text.
+            foreach (var table in new[] { "tb_whse", "tb_whse_area", "tb_whse_area_shelf" })
+                repository.ExecuteSqlRaw($"INSERT INTO {table} (store_id, is_default_use) VALUES (@Store, 1)", new { Store });
+            repository.ExecuteSqlRaw("INSERT INTO tb_store_order_follow (store_id, sku_id, order_status, store_delivery_count, created_date) VALUES (@Store, @sku, 1, 1, '2025-01-01 00:00:00'), (@Store, @sku, 1, 4, '2024-10-05 00:00:00')", new { Store, sku });
             var locked = manager.QueryStoreStockCountBySkuIds(new QueryStockCountInputDto { store_id = Store, sku_ids = new List<long> { sku }, whse_id = 1, is_query_biz_lock_count = true, exclude_biz_id = 3, exclude_biz_type = EnumWhseStockCountLockBizType.退货供应商 });
             var onHand = locked.Single(x => !x.is_out_trans);
-            Assert.Equal(new[] { (EnumWhseStockCountLockBizType.调拨出库, 4), (EnumWhseStockCountLockBizType.业务出库, 3) },
+            Assert.Equal(new[] { (EnumWhseStockCountLockBizType.调拨出库, 4), (EnumWhseStockCountLockBizType.业务出库, 3), (EnumWhseStockCountLockBizType.门店订数, 5) },
                 onHand.lock_details.Select(x => (x.biz_type, x.lock_count)).OrderBy(x => x.biz_type));
 
             Assert.Equal("sku_ids不能为空", Assert.Throws<ELROLINException>(() => manager.QueryStoreStockCountBySkuIds(new QueryStockCountInputDto { store_id = Store, sku_ids = new List<long>() })).Message);

@@ -86,11 +86,14 @@ VALUES ('c', 'corp1', '1000002', 'corp-secret', 'app', 1, 'u', NOW(), 0, 1)");
         [Fact]
         public Task File_upload_posts_multipart_form_data() => InTenant(async (manager, _) =>
         {
+            // A stale cached token is refreshed once, with the form sent anew.
+            RedisHelper.Set($"WeComToken:{HostFixture.T1}", "stale-token", 600);
             var bytes = Encoding.UTF8.GetBytes("文件内容\r\n--x");
             var result = await manager.UploadFileAsync(HostFixture.T1, "cgi-bin/media/upload", "readme.txt", "media", bytes,
                 new { errcode = -1, media_id = "", field_name = "", file_name = "", type = "" }, new Dictionary<string, string> { ["type"] = "file" });
             Assert.Equal((0, Convert.ToHexString(MD5.HashData(bytes)).ToLowerInvariant(), "media", "readme.txt", "file"),
                 (result.errcode, result.media_id, result.field_name, result.file_name, result.type));
+            Assert.NotEqual("stale-token", RedisHelper.Get($"WeComToken:{HostFixture.T1}"));
         });
     }
 }

@@ -2,7 +2,8 @@
 // this library sends and ships, and nothing beyond it. It rewrites each command's text:
 // CREATE PROCEDURE / EXECUTE (procedures are kept per database and expanded in place),
 // "col += x", WITH(NOLOCK), ISNULL, SCOPE_IDENTITY(), [dbo]., IDENTITY(1,1) keys, (MAX) lengths,
-// GO batch separators and a statement that opens with a bracketed sub-query.
+// GO batch separators, a statement that opens with a bracketed sub-query, and a quoted date
+// literal written 'yyyy-M-d (zero-padded, so it compares as the stored dates do).
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using System.Collections.Concurrent;
@@ -88,6 +89,7 @@ namespace ELROLIN.StandIns
             sql = Regex.Replace(sql, @"\bBIGINT\s+IDENTITY\s*\(\s*1\s*,\s*1\s*\)\s*(NOT\s+NULL\s+)?PRIMARY\s+KEY", "INTEGER PRIMARY KEY AUTOINCREMENT", RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"\(\s*MAX\s*\)", "", RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"^\s*\(\s*SELECT\b", "SELECT (SELECT", RegexOptions.IgnoreCase);
+            sql = Regex.Replace(sql, @"'(\d{4})-(\d{1,2})-(\d{1,2})(?!\d)", m => $"'{m.Groups[1].Value}-{m.Groups[2].Value.PadLeft(2, '0')}-{m.Groups[3].Value.PadLeft(2, '0')}");
             return sql;
         }
 

@@ -56,17 +56,23 @@ namespace ELROLIN.Common.Base.Services.Implement
             return result.Data;
         }
 
-        public async Task<string> ApiExecuteAsync(Guid orgId, string apiPath, HttpMethod httpMethod, string apiDescription = "",
+        public Task<string> ApiExecuteAsync(Guid orgId, string apiPath, HttpMethod httpMethod, string apiDescription = "",
             Dictionary<string, string> urlParamDic = null, object requestBody = null, bool isResponseThrowException = true)
+        {
+            return ExecuteWithTokenAsync(orgId, apiPath, httpMethod, apiDescription, urlParamDic, isResponseThrowException,
+                () => requestBody == null ? null : new StringContent(JsonConvert.SerializeObject(requestBody), Encoding.UTF8, "application/json"));
+        }
+
+        /// <summary>
+        /// 附加AccessToken发送请求，每次请求重新生成请求内容
+        /// </summary>
+        private async Task<string> ExecuteWithTokenAsync(Guid orgId, string apiPath, HttpMethod httpMethod, string apiDescription,
+            Dictionary<string, string> urlParamDic, bool isResponseThrowException, Func<HttpContent> createContent)
         {
             for (var retryCount = 0; ; retryCount++)
             {
                 var token = await GetAccessTokenAsync(orgId, retryCount > 0);
-                var httpRequest = new HttpRequestMessage(httpMethod, BuildUrl(apiPath, token, urlParamDic));
-                if (requestBody != null)
-                {
-                    httpRequest.Content = new StringContent(JsonConvert.SerializeObject(requestBody), Encoding.UTF8, "application/json");
-                }
+                var httpRequest = new HttpRequestMessage(httpMethod, BuildUrl(apiPath, token, urlParamDic)) { Content = createContent() };
                 var responseJson = await SendAsync(httpRequest, apiDescription);
                 var response = JsonConvert.DeserializeObject<WeComResponseBaseDto>(responseJson);
                 // Token无效或过期时强制刷新Token后重试一次
@@ -97,17 +103,12 @@ namespace ELROLIN.Common.Base.Services.Implement
         public async Task<T> UploadFileAsync<T>(Guid orgId, string apiPath, string fileName, string fieldName,
             byte[] bytes, T anonymousObj, Dictionary<string, string> urlParamDic = null, string apiDescription = "上传文件到企微")
         {
-            var token = await GetAccessTokenAsync(orgId);
-            var fileContent = new ByteArrayContent(bytes);
-            fileContent.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
-            var form = new MultipartFormDataContent { { fileContent, fieldName, fileName } };
-            var httpRequest = new HttpRequestMessage(HttpMethod.Post, BuildUrl(apiPath, token, urlParamDic)) { Content = form };
-            var responseJson = await SendAsync(httpRequest, apiDescription);
-            var response = JsonConvert.DeserializeObject<WeComResponseBaseDto>(responseJson);
-            if (response != null && !response.is_success)
+            var responseJson = await ExecuteWithTokenAsync(orgId, apiPath, HttpMethod.Post, apiDescription, urlParamDic, true, () =>
             {
-                throw new ELROLINException($"{apiDescription}失败：{response.errmsg}");
-            }
+                var fileContent = new ByteArrayContent(bytes);
+                fileContent.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
+                return new MultipartFormDataContent { { fileContent, fieldName, fileName } };
+            });
             return JsonConvert.DeserializeAnonymousType(responseJson, anonymousObj);
         }
 
