@@ -94,6 +94,8 @@ namespace ELROLIN.Common.Base.Tests
             Assert.Equal(logins + 2, _host.Gateway.LoginCount);
             Assert.True(manager.Get(org, "x", null, token: limited).Success);
             Assert.False(manager.Get(org, "x", null, token: limited).Success);
+            // Nor does it replace the cached token that later ordinary requests use.
+            Assert.Equal(forced, manager.GetBackendAccessToken(org));
 
             Assert.Contains("未找到后台账号", Assert.Throws<ArgumentException>(() => manager.GetBackendAccessToken(Guid.NewGuid())).Message);
             Assert.Equal("登录失败，账号或密码错误", Assert.Throws<ELROLINException>(() => manager.GetBackendAccessToken(NewOrg(password: "wrong"))).Message);

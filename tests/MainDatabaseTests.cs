@@ -10,9 +10,11 @@ using ELROLIN.Common.Base.Models.Entitys.WhseStock;
 using ELROLIN.Common.Base.Services.Interface;
 using ELROLIN.Core.Dependency;
 using ELROLIN.Core.Domain;
+using ELROLIN.Core.Entity;
 using ELROLIN.Core.Exceptions;
 using ELROLIN.EntityFrameworkCore.Repositories;
 using Microsoft.EntityFrameworkCore;
+using System.ComponentModel.DataAnnotations.Schema;
 using System.Data.Common;
 using Xunit;
 
@@ -20,6 +22,15 @@ namespace ELROLIN.Common.Base.Tests
 {
     public class TestJob : BaseJob { }
     public class TestUnnamedJob : BaseJob { }
+
+    /// <summary>A row whose type, flag and date are nullable.</summary>
+    [Table("tb_nullable_row")]
+    public class NullableRow : EntityBase
+    {
+        public EnumWhseStockChangeSourceBizType? type { get; set; }
+        public bool? flag { get; set; }
+        public DateTime? at { get; set; }
+    }
 
     [Collection("host")]
     public class MemberManagerTests
@@ -175,6 +186,12 @@ namespace ELROLIN.Common.Base.Tests
             var logs = Logs(no);
             Assert.Equal(new[] { true, true, false }, logs.Select(x => x.is_changed));
             Assert.Equal($"[{{\"stock_id\":{row2},\"change_num\":10,\"after_num\":50}}]", logs[1].change_content);
+
+            // Nullable properties holding a value are written as their plain types.
+            connection.Execute("CREATE TABLE tb_nullable_row (id BIGINT IDENTITY(1,1) PRIMARY KEY, type INT NULL, flag BIT NULL, at DATETIME NULL)");
+            var row = new NullableRow { type = EnumWhseStockChangeSourceBizType.业务入库审核, flag = true, at = new DateTime(2024, 1, 2, 3, 4, 5) };
+            var id = SqlHelper.ExecInsert(row, connection, null);
+            Assert.Equal((row.type, row.flag, row.at), _host.Main<NullableRow>("SELECT * FROM tb_nullable_row WHERE id=@id", new { id }).Select(x => (x.type, x.flag, x.at)).Single());
         }
 
         [Fact]

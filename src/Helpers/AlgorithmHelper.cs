@@ -65,7 +65,7 @@ namespace ELROLIN.Common.Base.Helpers
             return dtNow + randomNo;
         }
 
-        private static Random r = new Random();
+        private static Random r = Random.Shared;
 
         public static string GetRandomNum(int len)
         {

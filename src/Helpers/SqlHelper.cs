@@ -35,21 +35,23 @@ namespace ELROLIN.Common.Base.Helpers
                     continue;
                 }
 
-                if (p.PropertyType == typeof(DateTime))
+                // A nullable property holding a value is written as its underlying type.
+                var type = Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType;
+                if (type == typeof(DateTime))
                 {
                     // Written to whole seconds; any fractional seconds are dropped.
                     value = "'" + Convert.ToDateTime(v).ToString("yyyy-MM-dd HH:mm:ss") + "'";
                 }
-                else if (p.PropertyType == typeof(string))
+                else if (type == typeof(string))
                 {
                     // Single quotes are doubled so the value stays one string literal.
                     value = $"'{Convert.ToString(v)?.Replace("'", "''")}'";
                 }
-                else if (p.PropertyType == typeof(bool))
+                else if (type == typeof(bool))
                 {
                     value = Convert.ToBoolean(v) ? "1" : "0";//mysql没有bool型
                 }
-                else if (p.PropertyType.IsEnum)
+                else if (type.IsEnum)
                 {
                     // Enums are written as their integer value, not their name.
                     value = Convert.ToString((int)v);

@@ -34,10 +34,13 @@ public static class StringHelper
             int chkCount = 0;
             foreach (string strs1_str in strs1)
             {
-                foreach (string strs2_str in strs2)
+                for (int i = 0; i < strs2.Length; i++)
                 {
-                    if (strs1_str.Equals(strs2_str))
+                    if (strs1_str.Equals(strs2[i]))
                     {
+                        // A matched item is used up, so a repeated item needs a repeat on the
+                        // other side.
+                        strs2[i] = null;
                         chkCount++;
                         break;
                     }

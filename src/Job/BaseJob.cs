@@ -34,6 +34,7 @@ namespace ELROLIN.Common.Base.Job
                 try {
                     var jobLogRepository = scope.Resolve<EntityFrameworkCore.Repositories.IRepository<JobLog, long>>();
                     var jobLog = GetJobLog(jobLogRepository);
+                    var taskName = jobLog.content;
                     try
                     {
                         logger.LogInformation(jobLog.content + " - 开始执行...");
@@ -49,7 +50,7 @@ namespace ELROLIN.Common.Base.Job
                     catch (Exception ex)
                     {
 
-                        jobLog.content = jobLog.content + " - 执行出错:" + ex.Message + ex.InnerException?.Message;
+                        jobLog.content = taskName + " - 执行出错:" + ex.Message + ex.InnerException?.Message;
                         jobLog.execute_status = EnumExecuteStatus.Error;
 
                         // If this insert throws, the new exception replaces the job's exception,

@@ -430,7 +430,12 @@ namespace ELROLIN.Common.Base.Services.Implement
                     _logger.LogInformation($"[{orgId}]获取后台AccessToken成功");
                     // 后台账号开启单会话登录后，每次登录都会刷新服务端有效token。
                     // 这里使用Redis缓存过期时间减少安全边际，避免请求命中临界点时服务端判定token已失效；设置后等待写入完成，避免并发请求短暂读到旧token或空缓存。
-                    await _redisClient.SetAsync(cacheKey, accessToken, tokenCacheSeconds);
+                    // A limited-use token belongs to its caller alone and is not cached for later
+                    // requests.
+                    if (limitUseQty <= 0)
+                    {
+                        await _redisClient.SetAsync(cacheKey, accessToken, tokenCacheSeconds);
+                    }
                     return accessToken;
                 }
 
@@ -477,7 +482,7 @@ namespace ELROLIN.Common.Base.Services.Implement
         {
             // 统一用Newtonsoft.Json序列化，确保DateTime等日期类型格式与认证服务一致
             var jsonString = JsonConvert.SerializeObject(param, RequestJsonSettings);
-            var httpRequest = new HttpRequestMessage(HttpMethod.Post, url)
+            using var httpRequest = new HttpRequestMessage(HttpMethod.Post, url)
             {
                 Content = new StringContent(jsonString, Encoding.UTF8, "application/json")
             };
@@ -502,7 +507,7 @@ namespace ELROLIN.Common.Base.Services.Implement
             var paramString = BuildQueryString(param);
             // A null parameter, or one with no properties, produces no '?' in the URL.
             var requestUrl = string.IsNullOrEmpty(paramString) ? url : $"{url}?{paramString}";
-            var httpRequest = new HttpRequestMessage(HttpMethod.Get, requestUrl);
+            using var httpRequest = new HttpRequestMessage(HttpMethod.Get, requestUrl);
             return await ExecuteRequestAsync(httpRequest, orgId, token, setHeader, $"请求地址：{requestUrl}", cancellationToken);
         }
 
@@ -524,7 +529,7 @@ namespace ELROLIN.Common.Base.Services.Implement
 
             // CreateClient() returns the default named client from the factory. The status code is
             // only logged, so non-success responses still return their body to the caller.
-            var httpResponse = await _httpClientFactory.CreateClient().SendAsync(httpRequest, cancellationToken);
+            using var httpResponse = await _httpClientFactory.CreateClient().SendAsync(httpRequest, cancellationToken);
             var responseJson = await httpResponse.Content.ReadAsStringAsync(cancellationToken);
             // The body is masked as "***" in the log when logContent is false; the status code is
             // always logged.

@@ -421,9 +421,7 @@ namespace ELROLIN.Common.Base.Services.Implement
         }
         private static string GetRandomNum(int len)
         {
-            // The generator is seeded from the clock on each call, so calls made at the same tick
-            // produce the same digits.
-            Random r = new Random((int)DateTime.Now.Ticks);
+            Random r = Random.Shared;
             string randomNum = string.Empty;
             for (int i = 0; i < len; i++)
             {

@@ -20,7 +20,7 @@ namespace ELROLIN.Common.Base.Services.Implement
         private readonly IRepository _bizRepository;
         private readonly ILogger<PayLedgerStore> _logger;
 
-        private EfCoreDbContext _ledgerDbContext;
+        private volatile EfCoreDbContext _ledgerDbContext;
         private IRepository _ledgerRepository;
         private IRepository<StorePayLog, long> _storePayLogRepository;
         private IRepository<StorePayRefundLog, long> _storePayRefundLogRepository;
@@ -79,10 +79,11 @@ namespace ELROLIN.Common.Base.Services.Implement
                 });
 
                 var unitOfWork = new EfCoreUnitOfWork(new EfCoreDbContext(dbContextOptionsBuilder.Options));
-                _ledgerDbContext = (EfCoreDbContext)unitOfWork.EfCoreDbContext;
                 _ledgerRepository = new Repository(unitOfWork);
                 _storePayLogRepository = new Repository<StorePayLog, long>(unitOfWork);
                 _storePayRefundLogRepository = new Repository<StorePayRefundLog, long>(unitOfWork);
+                // Set last: the check outside the lock returns as soon as it sees the context.
+                _ledgerDbContext = (EfCoreDbContext)unitOfWork.EfCoreDbContext;
 
                 _logger.LogDebug("支付台账独立上下文已建立（第二条连接，Enlist=False）");
             }

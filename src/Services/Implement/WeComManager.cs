@@ -72,7 +72,7 @@ namespace ELROLIN.Common.Base.Services.Implement
             for (var retryCount = 0; ; retryCount++)
             {
                 var token = await GetAccessTokenAsync(orgId, retryCount > 0);
-                var httpRequest = new HttpRequestMessage(httpMethod, BuildUrl(apiPath, token, urlParamDic)) { Content = createContent() };
+                using var httpRequest = new HttpRequestMessage(httpMethod, BuildUrl(apiPath, token, urlParamDic)) { Content = createContent() };
                 var responseJson = await SendAsync(httpRequest, apiDescription);
                 var response = JsonConvert.DeserializeObject<WeComResponseBaseDto>(responseJson);
                 // Token无效或过期时强制刷新Token后重试一次
@@ -124,7 +124,7 @@ namespace ELROLIN.Common.Base.Services.Implement
 
         private async Task<string> SendAsync(HttpRequestMessage httpRequest, string apiDescription)
         {
-            var httpResponse = await _httpClientFactory.CreateClient().SendAsync(httpRequest);
+            using var httpResponse = await _httpClientFactory.CreateClient().SendAsync(httpRequest);
             var responseJson = await httpResponse.Content.ReadAsStringAsync();
             _logger.LogInformation($"企微接口[{apiDescription}]HTTP {(int)httpResponse.StatusCode}，响应数据：{responseJson}");
             return responseJson;
