@@ -421,13 +421,7 @@ namespace ELROLIN.Common.Base.Services.Implement
         }
         private static string GetRandomNum(int len)
         {
-            Random r = Random.Shared;
-            string randomNum = string.Empty;
-            for (int i = 0; i < len; i++)
-            {
-                randomNum += r.Next(0, 10).ToString();
-            }
-            return randomNum;
+            return AlgorithmHelper.GetRandomNum(len);
         }
         #endregion
     }
