@@ -33,7 +33,7 @@ namespace ELROLIN.Common.Base
     /// </summary>
     public static class TenantLifetimeScopeBuilder
     {
-        private static void InjetServices(this IServiceCollection services, Guid tenantId, CurrentUserInfo? user = null)
+        private static void InjectServices(this IServiceCollection services, Guid tenantId, CurrentUserInfo? user = null)
         {
             // Registered before anything else, so each container carries its own tenant id and
             // user.
@@ -156,7 +156,7 @@ namespace ELROLIN.Common.Base
         {
             //构建容器
             IServiceCollection services = new ServiceCollection();
-            services.InjetServices(tenantId, user);
+            services.InjectServices(tenantId, user);
             using (var scope = BuildLifetimeScope(services, execBeforeScope))
             {
                 // The container is still built and disposed even with no work, so configuration
@@ -175,7 +175,7 @@ namespace ELROLIN.Common.Base
         public static async Task BuildAsync(Guid tenantId, Func<ILifetimeScope, Guid, Task>? execInScope, Action<IServiceCollection, ContainerBuilder>? execBeforeScope = null, CurrentUserInfo? user = null)
         {
             IServiceCollection services = new ServiceCollection();
-            services.InjetServices(tenantId, user);
+            services.InjectServices(tenantId, user);
             // try/finally rather than using, so disposal waits for the awaited work to finish.
             var scope = BuildLifetimeScope(services, execBeforeScope);
             try

@@ -39,7 +39,7 @@ namespace ELROLIN.Common.Base.Helpers
             return CreateNo("");
         }
 
-        public static string CreateNo(string prdfix)
+        public static string CreateNo(string prefix)
         {
             string no = "";
             Random r = new Random();
@@ -48,7 +48,7 @@ namespace ELROLIN.Common.Base.Helpers
             {
                 // The number is the prefix, then 12 time digits, then 6 zero-padded random digits;
                 // prefix "PO" gives a 20-character number.
-                no = prdfix + DateTime.Now.ToString("yyMMddHHmmss") + rN.ToString("D6");
+                no = prefix + DateTime.Now.ToString("yyMMddHHmmss") + rN.ToString("D6");
             }
             return no;
         }
@@ -93,13 +93,13 @@ namespace ELROLIN.Common.Base.Helpers
             return no;
         }
 
-        public static string CreateNo16(string prdfix)
+        public static string CreateNo16(string prefix)
         {
             // This overload has 12 time digits plus 3 random digits, so 15 characters before the
             // prefix.
             string dtNow = DateTime.Now.ToString("yyMMddHHmmss");
             string randomNo = GetRandomNum(3);
-            return prdfix + dtNow + randomNo;
+            return prefix + dtNow + randomNo;
         }
         #endregion
     }

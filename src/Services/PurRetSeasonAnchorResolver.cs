@@ -102,7 +102,7 @@ namespace ELROLIN.Common.Base.Services
         /// <summary>
         /// Returns the current term's start and exam dates followed by the next term's.
         /// </summary>
-        internal static (DateOnly ServiceStart, DateOnly ServiceEnd, DateOnly ServiceWheelStart, DateOnly ServiceWheelEnd) ResolveAnchors(DateOnly today, ReturnDeadLineSkuConfigTimeDto config)
+        internal static (DateOnly StartDate, DateOnly ExamDate, DateOnly NextStartDate, DateOnly NextExamDate) ResolveAnchors(DateOnly today, ReturnDeadLineSkuConfigTimeDto config)
         {
             var (isSpring, seasonYear) = ResolveSeason(today, config);
             // A spring term is followed by autumn of the same year; an autumn term is followed by
@@ -162,7 +162,7 @@ namespace ELROLIN.Common.Base.Services
         /// <summary>
         /// Same anchors as the date-based overload, but for a term that is already known.
         /// </summary>
-        internal static (DateOnly ServiceStart, DateOnly ServiceEnd, DateOnly ServiceWheelStart, DateOnly ServiceWheelEnd) ResolveAnchors(bool isSpring, int seasonYear, ReturnDeadLineSkuConfigTimeDto config)
+        internal static (DateOnly StartDate, DateOnly ExamDate, DateOnly NextStartDate, DateOnly NextExamDate) ResolveAnchors(bool isSpring, int seasonYear, ReturnDeadLineSkuConfigTimeDto config)
         {
             if (isSpring)
             {

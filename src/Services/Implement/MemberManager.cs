@@ -412,12 +412,12 @@ namespace ELROLIN.Common.Base.Services.Implement
         /// Returns the prefix, then yyMMddHHmmssff (14 digits), then 5 random digits. Two calls in
         /// the same hundredth of a second can produce the same number.
         /// </summary>
-        private static string CreateNo19(string prdfix)
+        private static string CreateNo19(string prefix)
         {
             var now = DateTime.Now;
             string nowStr = now.ToString("yyMMddHHmmssff");
             string no = GetRandomNum(5);
-            return prdfix + nowStr + no;
+            return prefix + nowStr + no;
         }
         private static string GetRandomNum(int len)
         {

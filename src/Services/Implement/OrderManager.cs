@@ -13,16 +13,15 @@ namespace ELROLIN.Common.Base.Services.Implement
         /// </summary>
         public string GetFlowSerialNo()
         {
-            var dt = System.DateTime.Now;
-            var prifix = dt.ToString("yyMMddHHmmss");
-            var serial_no_key = "sto_order_flow_serial_no_v2:" + prifix;
+            var nowStr = DateTime.Now.ToString("yyMMddHHmmss");
+            var serial_no_key = "sto_order_flow_serial_no_v2:" + nowStr;
 
 
             var serial_no = RedisHelper.IncrBy(serial_no_key, 1);
             // The key expires one minute after each increment, so its per-second counter is
             // discarded soon after use.
             RedisHelper.Expire(serial_no_key, TimeSpan.FromMinutes(1));
-            return "F2" + prifix + serial_no.ToString().PadLeft(5, '0');
+            return "F2" + nowStr + serial_no.ToString().PadLeft(5, '0');
         }
     }
 }
