@@ -100,12 +100,12 @@ WHERE merchant_code=@merchant_code AND is_enabled=1 AND (channel=@channel)", new
         {
             // Despite the method name, this returns logistics stores (type 2) as well as
             // department stores (type 3).
-            return _opRepository.SqlQueryAnonymousType("SELECT id FROM u_org_store WHERE type IN (@type_logistics, @type_department)", new { id = 0L }, new { type_logistics = 2, type_department = 3 }).Select(x => x.id).ToList();
+            return _opRepository.SqlQueryAnonymousType("SELECT id FROM u_org_store WHERE type IN (@type_logistics, @type_department)", new { id = 0L }, new { type_logistics = (int)EnumStoreType.物流, type_department = (int)EnumStoreType.部门 }).Select(x => x.id).ToList();
         }
 
         public List<long> GetLogisticsStoreIdList()
         {
-            return _opRepository.SqlQueryAnonymousType("SELECT id FROM u_org_store WHERE type = @type_logistics", new { id = 0L }, new { type_logistics = 2 }).Select(x => x.id).ToList();
+            return _opRepository.SqlQueryAnonymousType("SELECT id FROM u_org_store WHERE type = @type_logistics", new { id = 0L }, new { type_logistics = (int)EnumStoreType.物流 }).Select(x => x.id).ToList();
         }
     }
 }
