@@ -67,7 +67,7 @@ namespace ELROLIN.Common.Base
             string? erpMySqlConnStr = isLocalDB ? configuration.GetConnectionString("ERP_MySql") : AppConst.ERPMySQLConnectionString(tenantId);
             if (string.IsNullOrEmpty(erpMySqlConnStr))
             {
-                throw new ELROLINException($"配置不存在：未找到ERPMySQL连接字符串");
+                throw new ELROLINException("配置不存在：未找到ERPMySQL连接字符串");
             }
 
             //向容器中注入数据库连接

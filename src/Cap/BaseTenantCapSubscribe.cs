@@ -411,7 +411,7 @@ namespace ELROLIN.Common.Base.Cap
         {
             try
             {
-                var logger = IocManager.Resolve<Microsoft.Extensions.Logging.ILogger<BaseTenantCapSubscribe>>();
+                var logger = IocManager.Resolve<ILogger<BaseTenantCapSubscribe>>();
                 // GetType() gives the concrete subscriber name rather than the base class.
                 var message = $"Cap订阅[{this.GetType().Name}]执行{(isSuccess ? "完成" : "失败")}，组织:[{msgDto.org_id}]，耗时:{elapsedMs}ms";
 

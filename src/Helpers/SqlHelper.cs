@@ -30,8 +30,7 @@ namespace ELROLIN.Common.Base.Helpers
                 if (v == null)
                 {
                     // A null becomes the unquoted keyword NULL.
-                    value = "NULL";
-                    valueList.Add(value);
+                    valueList.Add("NULL");
                     continue;
                 }
 

@@ -44,7 +44,7 @@ public class BaseTenantJob
         // This root scope only supplies the logger and the log repository; each organisation's
         // work runs in its own scope built by TenantLifetimeScopeBuilder.
         using var scope = IocManager.Container.BeginLifetimeScope();
-        var logger = scope.Resolve<Microsoft.Extensions.Logging.ILogger<BaseTenantJob>>();
+        var logger = scope.Resolve<ILogger<BaseTenantJob>>();
         var jobLogRepository = scope.Resolve<IOpRepository<OrgJobLog, long>>();
 
         // Jobs are matched to sys_job by the runtime type's full name, so the derived class name

@@ -470,7 +470,7 @@ namespace ELROLIN.Common.Base.Services.Implement
         /// <summary>
         /// 发送POST请求，调用平台API接口
         /// </summary>
-        private async Task<ELROLIN.Core.Domain.CallResult<T>> InternalPostAsync<T>(Guid orgId, string url, object param, string token = "", Action<HttpRequestHeaders> setHeader = null, CancellationToken cancellationToken = default, bool logContent = true)
+        private async Task<CallResult<T>> InternalPostAsync<T>(Guid orgId, string url, object param, string token = "", Action<HttpRequestHeaders> setHeader = null, CancellationToken cancellationToken = default, bool logContent = true)
         {
             return DeserializeResponse<CallResult<T>>(await InternalPostAsync(orgId, url, param, token, setHeader, cancellationToken, logContent));
         }
@@ -494,7 +494,7 @@ namespace ELROLIN.Common.Base.Services.Implement
         /// <summary>
         /// 发送GET请求，调用平台API接口
         /// </summary>
-        private async Task<ELROLIN.Core.Domain.CallResult<T>> InternalGetAsync<T>(Guid orgId, string url, object param, string token = "", Action<HttpRequestHeaders> setHeader = null, CancellationToken cancellationToken = default)
+        private async Task<CallResult<T>> InternalGetAsync<T>(Guid orgId, string url, object param, string token = "", Action<HttpRequestHeaders> setHeader = null, CancellationToken cancellationToken = default)
         {
             return DeserializeResponse<CallResult<T>>(await InternalGetAsync(orgId, url, param, token, setHeader, cancellationToken));
         }

@@ -134,7 +134,7 @@ namespace ELROLIN.Common.Base.Services.Implement
                 case TIME_POINT_EXAM:
                     if (skuSeason.HasValue)
                     {
-                        originalTimeRet = calIntervalDays(examDate); //【TIME_POINT_EXAM】
+                        originalTimeRet = calIntervalDays(examDate);
                     }
                     else
                     {
@@ -152,7 +152,7 @@ namespace ELROLIN.Common.Base.Services.Implement
                         throw new ELROLINException("未指定SKU首次到货日");
                     // Only the date part of the first arrival time is kept before the interval is
                     // applied.
-                    originalTimeRet = calIntervalDays(DateOnly.FromDateTime(skuFirstTime.Value)); //【TIME_POINT_FIRST_ARRIVAL】
+                    originalTimeRet = calIntervalDays(DateOnly.FromDateTime(skuFirstTime.Value));
                     break;
                 //无限期
                 case TIME_POINT_UNLIMITED:

@@ -111,38 +111,38 @@ namespace ELROLIN.Common.Base.Services.Implement
             string funcContent = string.Empty;
             switch (inputDto.trade_source)
             {
-                case (int)ELROLIN.Common.Base.Models.EnumAppType.线下POS:
-                    funcContent = $"线下POS订单";
+                case (int)EnumAppType.线下POS:
+                    funcContent = "线下POS订单";
                     break;
-                case (int)ELROLIN.Common.Base.Models.EnumAppType.咖啡POS:
-                    funcContent = $"咖啡POS订单";
+                case (int)EnumAppType.咖啡POS:
+                    funcContent = "咖啡POS订单";
                     break;
-                case (int)ELROLIN.Common.Base.Models.EnumAppType.微信小程序:
-                    funcContent = $"小程序订单";
+                case (int)EnumAppType.微信小程序:
+                    funcContent = "小程序订单";
                     break;
-                case (int)ELROLIN.Common.Base.Models.EnumAppType.App:
-                    funcContent = $"App订单";
+                case (int)EnumAppType.App:
+                    funcContent = "App订单";
                     break;
-                case (int)ELROLIN.Common.Base.Models.EnumAppType.H5:
-                    funcContent = $"H5订单";
+                case (int)EnumAppType.H5:
+                    funcContent = "H5订单";
                     break;
-                case (int)ELROLIN.Common.Base.Models.EnumAppType.商米机:
-                    funcContent = $"商米机订单";
+                case (int)EnumAppType.商米机:
+                    funcContent = "商米机订单";
                     break;
-                case (int)ELROLIN.Common.Base.Models.EnumAppType.管理后台:
-                    funcContent = $"管理后台";
+                case (int)EnumAppType.管理后台:
+                    funcContent = "管理后台";
                     break;
-                case (int)ELROLIN.Common.Base.Models.EnumAppType.商城后台:
-                    funcContent = $"商城后台";
+                case (int)EnumAppType.商城后台:
+                    funcContent = "商城后台";
                     break;
             }
 
             // Transfer legs get no "pay"/"refund" suffix. Every other expense is labelled payment
             // and every income is labelled refund.
-            if (inputDto.biz_type != (int)ELROLIN.Common.Base.Models.EnumUpdateMbrACAccountTxnType.转账发起
-                && inputDto.biz_type != (int)ELROLIN.Common.Base.Models.EnumUpdateMbrACAccountTxnType.转账支持)
+            if (inputDto.biz_type != (int)EnumUpdateMbrACAccountTxnType.转账发起
+                && inputDto.biz_type != (int)EnumUpdateMbrACAccountTxnType.转账支持)
             {
-                funcContent += inputDto.trade_type == EnumUpdateMbrACAccountTradeType.支出 ? $"支付" : $"退款";
+                funcContent += inputDto.trade_type == EnumUpdateMbrACAccountTradeType.支出 ? "支付" : "退款";
             }
             var userTradeRecord = new UserTradeRecord
             {
@@ -301,8 +301,7 @@ namespace ELROLIN.Common.Base.Services.Implement
                                 remarks = inputDto.remarks,
                                 cert_img_path = inputDto.cert_img_path,
                             };
-                            var fromDtoResult = EWalletChangeBalanceV1(connection, transaction, orgId, fromInputDto);
-                            return fromDtoResult;
+                            return EWalletChangeBalanceV1(connection, transaction, orgId, fromInputDto);
                         }
                         break;
                     }
@@ -394,7 +393,7 @@ namespace ELROLIN.Common.Base.Services.Implement
                 };
                 // Publishes a tenant-scoped message on "account.storevaluecard.change". Failures
                 // are logged and rethrown to the caller.
-                _capPublisher.PublishWrap($"account.storevaluecard.change",
+                _capPublisher.PublishWrap("account.storevaluecard.change",
                     TenantCapMsgFactory.Create(org_id, param
                         )
                     );

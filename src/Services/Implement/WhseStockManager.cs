@@ -198,7 +198,7 @@ WHERE product_id IN ({string.Join(",", change_product_ids.Distinct())})";
         {
             if (!input_dto.sku_ids.Any())
             {
-                throw new ELROLINException("sku_ids不能为空", Core.Domain.EnumStateCode.操作失败);
+                throw new ELROLINException("sku_ids不能为空", EnumStateCode.操作失败);
             }
             if (input_dto.store_id <= 0)
             {
