@@ -415,12 +415,8 @@ namespace ELROLIN.Common.Base.Services.Implement
         {
             var now = DateTime.Now;
             string nowStr = now.ToString("yyMMddHHmmssff");
-            string no = GetRandomNum(5);
+            string no = AlgorithmHelper.GetRandomNum(5);
             return prefix + nowStr + no;
-        }
-        private static string GetRandomNum(int len)
-        {
-            return AlgorithmHelper.GetRandomNum(len);
         }
         #endregion
     }
